@@ -350,7 +350,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             // The engine is held as unowned until the pipeline takes it. Any failure from here to
             // the pipeline's construction disposes it in the catch block.
             unownedOcrEngine = probe.Engine;
-            var db = await Database.OpenAsync(cancellationToken: startupToken);
+            var db = await Database.OpenAsync(ct: startupToken);
             // The database goes into the field before the cancellation check, so a cancellation
             // thrown on the next line still lets the catch block dispose it.
             _pipelineDatabase = db;

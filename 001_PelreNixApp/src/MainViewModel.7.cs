@@ -223,11 +223,11 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         }
         if (scope.GameId is null)
         {
-            await new GlossaryStore(db).ImportAsync(imported, replaceExisting: false);
+            await new GlossaryStore(db).ImportAsync(imported, replace: false);
         }
         else
         {
-            await new GameGlossaryStore(db).ImportAsync(scope.GameId, scope.Name, imported, replaceExisting: false);
+            await new GameGlossaryStore(db).ImportAsync(scope.GameId, scope.Name, imported, replace: false);
         }
 
         RefreshActiveTranslationsAfterRuleChange();

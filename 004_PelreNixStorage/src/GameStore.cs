@@ -1,5 +1,4 @@
 using Microsoft.Data.Sqlite;
-using PelreNix.Common.Util;
 
 namespace PelreNix.Storage;
 

@@ -5,6 +5,21 @@ using PelreNix.Common;
 namespace PelreNix.Storage;
 
 /// <summary>
+/// Whether a term applies to every game or only to one.
+/// </summary>
+public enum GlossaryScope { Global, Game }
+
+/// <summary>
+/// One glossary row, shared or per game. EffectiveScope and VisibleInMainEditor are not stored;
+/// the App sets them while it merges an import.
+/// </summary>
+public sealed record GlossaryEntry(long Id, string Source, string Target, bool Force, string Category, DateTime UpdatedAt)
+{
+    public GlossaryScope EffectiveScope { get; init; }
+    public bool VisibleInMainEditor { get; init; }
+}
+
+/// <summary>
 /// Glossary shared by all games; rows are keyed by the raw Source text, so entries that differ only
 /// in case or spacing are separate rows.
 /// </summary>

@@ -30,6 +30,11 @@ public interface IHistoryStore
     Task<long> DeleteOlderThanAsync(DateTime cutoffUtc, CancellationToken ct = default);
 }
 
+public interface IGlossaryStore
+{
+    Task<IReadOnlyList<GlossaryEntry>> GetAllForTranslationAsync(CancellationToken ct = default);
+}
+
 public interface ISettingsStore
 {
     Task<string?> GetAsync(string key, CancellationToken ct = default);   // raw JSON value
