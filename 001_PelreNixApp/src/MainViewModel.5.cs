@@ -275,7 +275,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                     Status = "DeepL için desteklenen ücretsiz plan anahtarı gerekli.";
                     return;
                 }
-                if (deepLKeyType == DeepLApiKeyType.UuidDeveloperFree)
+                if (deepLKeyType == DeepLApiKeyType.Developer)
                 {
                     if (!DeepLDeveloperFreePlanConfirmed)
                     {
