@@ -334,7 +334,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 // The HIGH_PERFORMANCE DXGI alias is repeatable on the same
                 // discrete adapter. Do not also request preference-only
                 // selection, or ONNX Runtime may bind a second CUDA device.
-                OnnxSessionBuilder.CreateDefault(preferredOcrDevice, threads: 2), ocrLogger);
+                OnnxSessionBuilder.CreateDefault(preferredOcrDevice, maxThreads: 2), ocrLogger);
             // Without any usable OCR engine, startup stops here and shows the factory's
             // explanation.
             if (probe.Engine is null)

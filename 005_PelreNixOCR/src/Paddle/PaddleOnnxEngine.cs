@@ -115,7 +115,7 @@ public sealed class PaddleOnnxEngine : IOcrEngine, IAsyncDisposable
         Mat eff;
         try
         {
-            eff = Preprocess.ApplyPreset(src, options.Preset);
+            eff = Preprocess.ApplyPreset(src, options.Preset ?? PreprocessPreset.Auto);
         }
         catch
         {

@@ -1,0 +1,30 @@
+// Stand-in for the TesseractOCR NuGet package, written for this project over Debian's libtesseract5
+// and leptonica; the package is not served here. Only the members PelreNix.OCR uses.
+namespace TesseractOCR.Pix;
+
+/// <summary>A Leptonica image, read from encoded bytes (PNG, BMP, ...).</summary>
+public sealed class Image : IDisposable
+{
+    internal IntPtr Handle { get; private set; }
+
+    private Image(IntPtr handle) => Handle = handle;
+
+    public static unsafe Image LoadFromMemory(byte[] bytes)
+    {
+        fixed (byte* data = bytes)
+        {
+            var pix = Native.pixReadMem(data, (nuint)bytes.Length);
+            return pix == IntPtr.Zero
+                ? throw new InvalidOperationException("Leptonica could not read the image.")
+                : new Image(pix);
+        }
+    }
+
+    public void Dispose()
+    {
+        var pix = Handle;
+        Handle = IntPtr.Zero;
+        if (pix != IntPtr.Zero)
+            Native.pixDestroy(ref pix);
+    }
+}
