@@ -2,7 +2,11 @@
 // and leptonica; the package is not served here. Only the members PelreNix.OCR uses.
 namespace TesseractOCR.Pix;
 
-/// <summary>A Leptonica image, read from encoded bytes (PNG, BMP, ...).</summary>
+/// <summary>
+/// A Leptonica image, read from encoded bytes (PNG, BMP, ...). Reading a PNG crashes when
+/// OpenCvSharp's native library, which exports its own libpng under libpng's names, loaded before
+/// leptonica did: the tests load leptonica first.
+/// </summary>
 public sealed class Image : IDisposable
 {
     internal IntPtr Handle { get; private set; }
