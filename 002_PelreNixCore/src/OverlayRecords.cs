@@ -29,4 +29,10 @@ public sealed record PipelineStatus(
     long EngineMs = 0,
     bool FromCache = false,
     string TranslationRoute = "",
-    bool CacheAvailable = true);
+    bool CacheAvailable = true)
+{
+    /// <summary>
+    /// Before the pipeline has reported anything.
+    /// </summary>
+    public static PipelineStatus Idle { get; } = new("Idle", 0, 0, 0, 0f, "");
+}
