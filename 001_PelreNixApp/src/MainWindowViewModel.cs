@@ -5,10 +5,6 @@ using System.Speech.Synthesis;
 using Microsoft.Win32;
 using Serilog;
 using Serilog.Core;
-using PelreNix.App.Models;
-using PelreNix.App.Services;
-using PelreNix.App.Wpf;
-using PelreNix.Storage.Data;
 
 namespace PelreNix.App;
 
@@ -21,3 +17,11 @@ public sealed record OverlayScaleOption(double Value, string Label);
 /// differ.
 /// </summary>
 public sealed record GlossaryScopeOption(string GameId, string Name);
+/// <summary>
+/// Days 0 keeps history without limit; the view model accepts only the listed periods.
+/// </summary>
+public sealed record HistoryRetentionOption(int Days, string Label);
+/// <summary>
+/// Id is the value stored under translation_provider and in the game scan profiles.
+/// </summary>
+public sealed record TranslationProviderOption(string Id, string Label);
