@@ -225,8 +225,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     {
         public List<ScanRegion> Regions { get; init; } = new();
         public List<string> IgnoredTexts { get; init; } = new();
-        public string SpeechRegionId { get; init; } = ScanRegionCatalog.DialogueDefinition.Id;
-        public string TranslationProvider { get; init; } = TranslationProviderKind.GoogleTranslateWeb;
+        public string? SpeechRegionId { get; init; }
+        public string? TranslationProvider { get; init; }
     }
 
     public async Task ShutdownAsync()

@@ -50,7 +50,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         }
         if (format.GetString() == "quadarel-glossary/2")
         {
-            if (!root.TryGetProperty("scope", out var scopeElement) || scopeElement.ValueKind != JsonValueKind.String ||
+            if (!root.TryGetProperty("scopeKind", out var scopeElement) || scopeElement.ValueKind != JsonValueKind.String ||
                 scopeElement.GetString() is not "global" and not "game")
             {
                 PageNotice = "Yeni biçimli sözlük yedeğinde geçerli bir kapsam bilgisi yok.";
