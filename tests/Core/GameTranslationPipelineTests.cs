@@ -4,7 +4,6 @@ using PelreNix.Core;
 using PelreNix.OCR;
 using PelreNix.Storage;
 using PelreNix.Stubs;
-using PelreNix.Tests.OCR;
 using Serilog.Core;
 
 namespace PelreNix.Tests.Core;

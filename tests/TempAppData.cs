@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 using OpenCvSharp;
 using PelreNix.Common;
 
-namespace PelreNix.Tests.OCR;
+namespace PelreNix.Tests;
 
 /// <summary>
 /// Points AppPaths at a fresh temporary folder until disposed: on Linux the local application data
