@@ -15,30 +15,22 @@ public class ModelProvisionerTests
     public async Task A_wrong_package_is_refused_and_nothing_is_kept(HttpStatusCode status, bool sendLength, string detail)
     {
         using var appData = new TempAppData();
-        var handler = new PackageHandler(status, sendLength);
+        // Every request gets a 1 KB body, its length sent or left unknown.
+        var handler = new LocalHandler(_ =>
+        {
+            var content = new ByteArrayContent(new byte[1024]);
+            if (!sendLength)
+                content.Headers.ContentLength = null;
+            return new HttpResponseMessage(status) { Content = content };
+        });
         using var http = new HttpClient(handler);
         using var provisioner = new ModelProvisioner(Logger.None, http);
 
         var result = await provisioner.EnsureAsync();
 
         Assert.Equal(ModelStatus.Fail(detail), result);
-        Assert.Equal(1, handler.Requests);
+        Assert.Single(handler.Requests);
         Assert.Empty(Directory.EnumerateFileSystemEntries(AppPaths.UpdatesDir));
         Assert.False(Directory.Exists(AppPaths.PaddleModelsDir));
-    }
-
-    /// <summary>Answers every request with a 1 KB body, its length sent or left unknown.</summary>
-    private sealed class PackageHandler(HttpStatusCode status, bool sendLength) : HttpMessageHandler
-    {
-        public int Requests { get; private set; }
-
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            Requests++;
-            var content = new ByteArrayContent(new byte[1024]);
-            if (!sendLength)
-                content.Headers.ContentLength = null;
-            return Task.FromResult(new HttpResponseMessage(status) { Content = content });
-        }
     }
 }
