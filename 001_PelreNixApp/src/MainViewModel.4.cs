@@ -34,7 +34,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         // A null GameId marks the shared global glossary. Any other value selects that game's
         // glossary.
         var entries = scope.GameId is null ? await new GlossaryStore(database).GetAllAsync() : await new GameGlossaryStore(database).GetAllAsync(scope.GameId);
-        var rows = entries.Select(entry => new { entry.Source, entry.Target, entry.Force, entry.Category });
+        var rows = entries.Select(entry => new { source = entry.Source, target = entry.Target, force = entry.Force, category = entry.Category });
         // For global exports gameName is written as null. The format tag lets an import tell this
         // layout apart from others.
         var json = JsonSerializer.Serialize(new { format = "quadarel-glossary/2", scopeKind = scope.GameId is null ? "global" : "game", gameId = scope.GameId, gameName = scope.GameId is null ? null : scope.Name, entries = rows }, new JsonSerializerOptions { WriteIndented = true });
