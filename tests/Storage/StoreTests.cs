@@ -85,6 +85,8 @@ public class StoreTests
         Assert.Equal(6, await store.CountAsync());
         var first = (await store.SearchAsync(limit: 1)).Single();
         Assert.Equal(("Game", "Google Web MT", "Balanced"), (first.GameName, first.Engine, first.Mode));
+        // Times are shown as the user's local time.
+        Assert.Equal((DateTimeKind.Local, now.AddMinutes(5).ToLocalTime()), (first.At.Kind, first.At));
 
         Assert.Equal(1, await store.DeleteOlderThanAsync(now.AddDays(-30)));
         await store.ClearAsync();
