@@ -359,6 +359,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             // When no speech region has been chosen yet, the first region drawn becomes the speech
             // region.
             if (string.IsNullOrWhiteSpace(_selectedSpeechRegionId)) _selectedSpeechRegionId = selected.Id;
+            Notify(nameof(SelectedSpeechRegionId));
             Notify(nameof(ScanRegionHint));
             Notify(nameof(SpeechAvailable));
             Notify(nameof(SpeechStatus));

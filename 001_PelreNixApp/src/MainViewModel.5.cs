@@ -113,6 +113,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         // below are raised.
         if (_speechEnabled && !SpeechAvailable) _speechEnabled = false;
         Notify(nameof(SelectedScanRegion));
+        Notify(nameof(SelectedRegionToggleText));
         Notify(nameof(SelectedSpeechRegionId));
         Notify(nameof(SpeechAvailable));
         Notify(nameof(SpeechStatus));
