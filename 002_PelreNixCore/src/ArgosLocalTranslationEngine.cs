@@ -15,6 +15,7 @@ public sealed class ArgosLocalTranslationEngine(string pythonPath, string script
 {
     private readonly SemaphoreSlim _gate = new(1, 1);
     private Process? _process;
+    private Task<string?>? _owedReply;
 
     public string Name => "Argos Local EN→TR";
 
@@ -27,20 +28,20 @@ public sealed class ArgosLocalTranslationEngine(string pythonPath, string script
             {
                 _process?.Dispose();
                 _process = Start();
+                _owedReply = null;
             }
-            string? answer;
-            try
+            // A cancelled request keeps the server; its reply is read and dropped before this
+            // request is written, so it cannot answer this one.
+            if (_owedReply is { } owed)
             {
-                await _process.StandardInput.WriteLineAsync(JsonSerializer.Serialize(new { text = source }).AsMemory(), ct).ConfigureAwait(false);
-                await _process.StandardInput.FlushAsync(ct).ConfigureAwait(false);
-                answer = await _process.StandardOutput.ReadLineAsync(ct).ConfigureAwait(false);
+                await owed.WaitAsync(ct).ConfigureAwait(false);
+                _owedReply = null;
             }
-            catch (OperationCanceledException)
-            {
-                // A reply still on its way would answer the next request, so the process goes.
-                Stop();
-                throw;
-            }
+            await _process.StandardInput.WriteLineAsync(JsonSerializer.Serialize(new { text = source })).ConfigureAwait(false);
+            await _process.StandardInput.FlushAsync().ConfigureAwait(false);
+            _owedReply = _process.StandardOutput.ReadLineAsync();
+            var answer = await _owedReply.WaitAsync(ct).ConfigureAwait(false);
+            _owedReply = null;
             using var document = JsonDocument.Parse(answer ?? throw new InvalidOperationException("Argos translation server stopped."));
             if (document.RootElement.TryGetProperty("error", out var error))
                 throw new InvalidOperationException("Argos translation failed: " + error.GetString());

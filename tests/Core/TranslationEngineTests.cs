@@ -100,19 +100,30 @@ public class TranslationEngineTests
 
             Assert.Equal("aç harita", await engine.TranslateAsync("open map", CancellationToken.None));
             Assert.Equal("çabuk: \"ölçü\"", await engine.TranslateAsync("fast: \"ölçü\"", CancellationToken.None));
-            Assert.True(ServerRunning(script));
+            var server = Assert.Single(ServerPids(script));
+
+            // A request cancelled while the server is held keeps the server, and its late reply
+            // does not answer the next request.
+            Signal("STOP", server);
+            using (var timeout = new CancellationTokenSource(TimeSpan.FromMilliseconds(300)))
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => engine.TranslateAsync("open", timeout.Token));
+            Signal("CONT", server);
+            Assert.Equal("harita", await engine.TranslateAsync("map", CancellationToken.None));
+            Assert.Equal([server], ServerPids(script));
             File.Delete(Path.Combine(package, "metadata.json"));
             await Assert.ThrowsAsync<InvalidOperationException>(() => engine.TranslateAsync("open", CancellationToken.None));
 
             await engine.DisposeAsync();
-            Assert.False(ServerRunning(script));
+            Assert.Empty(ServerPids(script));
         }
         finally { Directory.Delete(folder, true); }
     }
 
-    private static bool ServerRunning(string script) => Directory.EnumerateDirectories("/proc")
-        .Select(process => { try { return File.ReadAllText(Path.Combine(process, "cmdline")); } catch (IOException) { return ""; } })
-        .Any(commandLine => commandLine.Contains(script));
+    private static List<string> ServerPids(string script) => Directory.EnumerateDirectories("/proc")
+        .Where(process => { try { return File.ReadAllText(Path.Combine(process, "cmdline")).Contains(script); } catch (IOException) { return false; } })
+        .Select(Path.GetFileName).ToList()!;
+
+    private static void Signal(string signal, string pid) => System.Diagnostics.Process.Start("kill", ["-" + signal, pid])!.WaitForExit();
 
     private sealed class RecordingEngine : ITranslationEngine, ITranslationRouteEngine
     {
