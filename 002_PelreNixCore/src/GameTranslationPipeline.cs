@@ -355,8 +355,9 @@ public sealed class GameTranslationPipeline : IAsyncDisposable
             }
             if (shown.SequenceEqual(_shown)) return;
             _shown = shown;
+            // Raised under the gate, so batches from both loops reach the App in the order they were built.
+            TranslationReady?.Invoke(shown);
         }
-        TranslationReady?.Invoke(shown);
     }
 
     /// <summary>
