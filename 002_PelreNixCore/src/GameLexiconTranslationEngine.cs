@@ -479,8 +479,8 @@ public sealed partial class GameLexiconTranslationEngine : ITranslationEngine
     /// This decides whether recognized text looks like a real game label rather than noise. An
     /// exact phrase always passes. Otherwise the rule tightens as there are fewer tokens. One token
     /// must be known. Two tokens must both be known, and neither may be a single letter. Three or
-    /// more tokens may not contain a lone letter other than "a" or "i", and they need a known share
-    /// of at least 55% for up to 5 tokens and 45% for more.
+    /// more tokens may not contain a lone letter other than "a" or "i" (in either case), and they
+    /// need a known share of at least 55% for up to 5 tokens and 45% for more.
     /// </summary>
     public static bool IsKnownOcrLabel(string source)
     {
@@ -499,7 +499,7 @@ public sealed partial class GameLexiconTranslationEngine : ITranslationEngine
                 known++;
             if (word.Length == 1)
                 hasSingleLetter = true;
-            if (word.Length == 1 && word is not ("a" or "i"))
+            if (word.Length == 1 && word is not ("a" or "i" or "A" or "I"))
                 hasInvalidToken = true;
         }
 

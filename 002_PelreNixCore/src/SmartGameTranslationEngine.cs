@@ -83,8 +83,10 @@ public sealed partial class SmartGameTranslationEngine : ITranslationEngine, ITr
     private static string Polish(string text, string source)
     {
         var polished = WhitespaceRegex().Replace(text ?? string.Empty, " ").Trim();
-        // Collapses an accidentally doubled word, e.g. "the the" becomes "the".
-        polished = RepeatedWordRegex().Replace(polished, "$1");
+        // Collapses an accidentally doubled source word, e.g. "the the" becomes "the"; Turkish
+        // reduplication such as "yavaş yavaş" is not in the source and stays.
+        polished = RepeatedWordRegex().Replace(polished, match =>
+            Regex.IsMatch(source ?? string.Empty, $@"\b{Regex.Escape(match.Groups[1].Value)}\b", RegexOptions.IgnoreCase) ? match.Groups[1].Value : match.Value);
         polished = polished.Replace(" ,", ",", StringComparison.Ordinal)
             .Replace(" .", ".", StringComparison.Ordinal)
             .Replace(" !", "!", StringComparison.Ordinal)

@@ -23,6 +23,9 @@ public class TranslationRulesTests
         Assert.Equal("Carry {0} barrels across 3 rivers", lost.Text);
         // A known phrase never reaches the service.
         Assert.Equal("Ayarları aç!", (await engine.TranslateAsync("OPEN SETTINGS!", CancellationToken.None)));
+        // Turkish reduplication in the answer is meant and stays doubled.
+        Assert.Equal("Yavaş yavaş ilerle", await new SmartGameTranslationEngine(new MarkerEngine(keepMarkers: true, reply: "Yavaş yavaş ilerle"))
+            .TranslateAsync("Move forward slowly", CancellationToken.None));
     }
 
     [Theory]
@@ -49,7 +52,11 @@ public class TranslationRulesTests
         Assert.All(phrases.Keys, key => Assert.True(GameLexiconTranslationEngine.IsExactPhrase(char.ToUpperInvariant(key[0]) + key[1..] + "."), key));
     }
 
-    private sealed class MarkerEngine(bool keepMarkers) : ITranslationEngine
+    [Fact]
+    public void Ocr_label_check_takes_a_capital_pronoun_or_article()
+        => Assert.True(GameLexiconTranslationEngine.IsKnownOcrLabel("A new quest"));
+
+    private sealed class MarkerEngine(bool keepMarkers, string reply = "Sonuç: ") : ITranslationEngine
     {
         public string Seen { get; private set; } = "";
         public string Name => "Marker";
@@ -57,7 +64,7 @@ public class TranslationRulesTests
         {
             Seen = source;
             var markers = System.Text.RegularExpressions.Regex.Matches(source, "YULAQZX\\d{4}XZQ").Select(m => m.Value.ToLowerInvariant());
-            return Task.FromResult("Sonuç: " + (keepMarkers ? string.Join(" ", markers) : "yok"));
+            return Task.FromResult(reply + (keepMarkers ? string.Join(" ", markers) : "yok"));
         }
     }
 }
