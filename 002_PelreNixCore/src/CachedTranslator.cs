@@ -262,7 +262,7 @@ public sealed class CachedTranslator
             // A game correction or an exact forced term answers the line outright, so the store is
             // not read. Neither its hit counter nor its contents matter in that case.
             hit = gameCorrection is null && !hasExactForcedTerm
-                ? await _cache.GetAndIncrementHitAsync(gameId, key, ct).ConfigureAwait(false)
+                ? await _cache.GetAndIncrementHitAsync(gameId, key, cacheReadTimeout.Token).ConfigureAwait(false)
                 : null;
         }
         catch (TranslationRulesInvalidatedException)

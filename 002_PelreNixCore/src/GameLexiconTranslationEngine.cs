@@ -1111,6 +1111,8 @@ public sealed partial class GameLexiconTranslationEngine : ITranslationEngine
 
         // For nouns not in the list, this falls back to a word translation with a trailing plural
         // suffix removed. Any non-blank result counts as success, even if it is still English.
+        // End punctuation is cut off first, since the caller puts the source's own after the verb.
+        term = term[..^GetTrailingSentencePunctuation(term).Length];
         translation = RemoveTurkishPluralSuffix(term, TranslateWords(term));
         return !string.IsNullOrWhiteSpace(translation);
     }
@@ -1165,12 +1167,13 @@ public sealed partial class GameLexiconTranslationEngine : ITranslationEngine
 
     /// <summary>
     /// The source's end punctuation replaces whatever the translation ends with. If the source has
-    /// none, the translation keeps its own, so dictionary entries that end in "." stay intact.
+    /// none, the translation keeps its own, so dictionary entries that end in "." stay intact; a
+    /// translation ending in "…" already stands for a source's "...".
     /// </summary>
     private static string PreserveTerminalSentencePunctuation(string source, string translated)
     {
         var punctuation = GetTrailingSentencePunctuation(source);
-        if (punctuation.Length == 0)
+        if (punctuation.Length == 0 || (punctuation == "..." && translated.EndsWith('…')))
             return translated;
 
         var translatedPunctuation = GetTrailingSentencePunctuation(translated);
