@@ -124,8 +124,10 @@ public static class SettingsValidator
         // is checked as "250".
         var valueStr = value.ToString() ?? string.Empty;
 
-        // Special handling for hotkey settings (validate format, not just presence)
-        if (settingName.Contains("Hotkey", StringComparison.OrdinalIgnoreCase))
+        // Special handling for hotkey settings (validate format, not just presence); the TTS hotkey
+        // mode holds "hold" or "press", not a hotkey phrase
+        if (settingName.Contains("Hotkey", StringComparison.OrdinalIgnoreCase) &&
+            !settingName.Equals(AppConstants.SettingKeys.TTSHotkeyMode, StringComparison.OrdinalIgnoreCase))
         {
             // For hotkeys, blank and whitespace-only values are errors, while other settings
             // accept them.

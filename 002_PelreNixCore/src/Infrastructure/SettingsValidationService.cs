@@ -11,7 +11,7 @@ public static partial class SettingsValidationService
     /// <summary>
     /// Validates a setting value and returns detailed error information with corrections.
     /// </summary>
-    public static Result<string> ValidateSetting(string settingName, object? value)
+    public static Result<string> ValidateSetting(string settingName, object? value, bool isVrEnabled = false)
     {
         // Unknown keys, null values and malformed hotkeys stop here, so the corrections below only
         // ever see a known key with a non-null value.
@@ -33,7 +33,7 @@ public static partial class SettingsValidationService
         var correctedValue = ApplySettingSpecificCorrection(settingName, value);
         // The order matters: the VR step receives the already-corrected string, so it sees
         // lowercased booleans and trimmed values rather than the raw input.
-        var vrResult = ApplyVrRestrictions(settingName, correctedValue);
+        var vrResult = ApplyVrRestrictions(settingName, correctedValue, isVrEnabled);
 
         // The successful result carries the final string to store, which may differ from what the
         // user typed.
@@ -49,8 +49,10 @@ public static partial class SettingsValidationService
         // that returns null.
         var valueStr = value?.ToString() ?? string.Empty;
 
-        // Hotkey settings need special handling for "press KEY to interact" format
-        if (settingName.Contains("Hotkey", StringComparison.OrdinalIgnoreCase))
+        // Hotkey settings need special handling for "press KEY to interact" format; the TTS hotkey
+        // mode is a plain "hold" or "press" value
+        if (settingName.Contains("Hotkey", StringComparison.OrdinalIgnoreCase) &&
+            !settingName.Equals(AppConstants.SettingKeys.TTSHotkeyMode, StringComparison.OrdinalIgnoreCase))
         {
             // Hotkey is checked first, so a name that also starts with "Enable" or "Use" is
             // normalized as a hotkey, not lowercased as a boolean.
@@ -94,8 +96,8 @@ public static partial class SettingsValidationService
 
         // Match pattern: (press|hold) KEY to interact
         var match = InteractCommandRegex().Match(hotkeyValue);
-        // The regex has no IgnoreCase option, so only fully lowercase input can match. Any other
-        // casing or layout is returned exactly as given.
+        // The regex ignores case, so "Press F to interact" is lowercased below. Any other layout
+        // is returned exactly as given.
         if (!match.Success)
             return hotkeyValue;
 
@@ -111,11 +113,9 @@ public static partial class SettingsValidationService
     /// Applies VR mode restrictions to settings.
     /// In VR: Forces TTSMode to simple mode, might restrict other enhancement settings.
     /// </summary>
-    public static string ApplyVrRestrictions(string settingName, string vrEnabled)
+    public static string ApplyVrRestrictions(string settingName, string value, bool isVrEnabled)
     {
-        // This is true only when the string passed in is "true" in any casing. Every other value
-        // leaves the checks below inert.
-        var isVrEnabled = vrEnabled.Equals("true", StringComparison.OrdinalIgnoreCase);
+        // Outside VR the checks below are inert.
 
         // In VR, restrict TTS to simple mode (no enhancement)
         if (settingName.Equals(AppConstants.SettingKeys.TTSModeSetting, StringComparison.OrdinalIgnoreCase) && isVrEnabled)
@@ -142,7 +142,7 @@ public static partial class SettingsValidationService
         }
 
         // Every other case returns the input string unchanged.
-        return vrEnabled;
+        return value;
     }
 
     /// <summary>
@@ -151,6 +151,6 @@ public static partial class SettingsValidationService
     /// interact". Keys are limited to a fixed list of keyboard, mouse and gamepad names, and F-keys
     /// run from f1 to f12 only.
     /// </summary>
-    [GeneratedRegex(@"^(press|hold)\s+((?:(?:(?:ctrl|control|shift|alt|win|windows|cmd|command)(?:\s*\+\s*|\s+)){1,3}(?:(?:[a-z0-9]|space(?:\s*bar)?|enter|return|escape|esc|tab|shift|left\s+shift|right\s+shift|ctrl|control|left\s+ctrl|right\s+ctrl|alt|left\s+alt|right\s+alt|backspace|delete|insert|home|end|page\s+(?:up|down)|arrow\s+(?:up|down|left|right)|up|down|left|right|f(?:[1-9]|1[0-2])|num(?:pad)?\s+[0-9]|lb|rb|lt|rt|ls|rs|start|select|options|d\s*pad\s+(?:up|down|left|right)|(?:gamepad|button)\s+[abxy]|lmb|rmb|mmb|mouse\s+[1-5]|left\s+mouse(?:\s+button)?|right\s+mouse(?:\s+button)?|middle\s+mouse(?:\s+button)?))|(?:(?:[a-z0-9]|space(?:\s*bar)?|enter|return|escape|esc|tab|shift|left\s+shift|right\s+shift|ctrl|control|left\s+ctrl|right\s+ctrl|alt|left\s+alt|right\s+alt|backspace|delete|insert|home|end|page\s+(?:up|down)|arrow\s+(?:up|down|left|right)|up|down|left|right|f(?:[1-9]|1[0-2])|num(?:pad)?\s+[0-9]|lb|rb|lt|rt|ls|rs|start|select|options|d\s*pad\s+(?:up|down|left|right)|(?:gamepad|button)\s+[abxy]|lmb|rmb|mmb|mouse\s+[1-5]|left\s+mouse(?:\s+button)?|right\s+mouse(?:\s+button)?|middle\s+mouse(?:\s+button)?))))\s+to\s+interact$", System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"^(press|hold)\s+((?:(?:(?:ctrl|control|shift|alt|win|windows|cmd|command)(?:\s*\+\s*|\s+)){1,3}(?:(?:[a-z0-9]|space(?:\s*bar)?|enter|return|escape|esc|tab|shift|left\s+shift|right\s+shift|ctrl|control|left\s+ctrl|right\s+ctrl|alt|left\s+alt|right\s+alt|backspace|delete|insert|home|end|page\s+(?:up|down)|arrow\s+(?:up|down|left|right)|up|down|left|right|f(?:[1-9]|1[0-2])|num(?:pad)?\s+[0-9]|lb|rb|lt|rt|ls|rs|start|select|options|d\s*pad\s+(?:up|down|left|right)|(?:gamepad|button)\s+[abxy]|lmb|rmb|mmb|mouse\s+[1-5]|left\s+mouse(?:\s+button)?|right\s+mouse(?:\s+button)?|middle\s+mouse(?:\s+button)?))|(?:(?:[a-z0-9]|space(?:\s*bar)?|enter|return|escape|esc|tab|shift|left\s+shift|right\s+shift|ctrl|control|left\s+ctrl|right\s+ctrl|alt|left\s+alt|right\s+alt|backspace|delete|insert|home|end|page\s+(?:up|down)|arrow\s+(?:up|down|left|right)|up|down|left|right|f(?:[1-9]|1[0-2])|num(?:pad)?\s+[0-9]|lb|rb|lt|rt|ls|rs|start|select|options|d\s*pad\s+(?:up|down|left|right)|(?:gamepad|button)\s+[abxy]|lmb|rmb|mmb|mouse\s+[1-5]|left\s+mouse(?:\s+button)?|right\s+mouse(?:\s+button)?|middle\s+mouse(?:\s+button)?))))\s+to\s+interact$", System.Text.RegularExpressions.RegexOptions.CultureInvariant | System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
     private static partial Regex InteractCommandRegex();
 }

@@ -129,8 +129,10 @@ public static class SettingsValidator
         // The value is checked as text. For example, a bool false is checked as "False".
         var valueStr = value.ToString() ?? string.Empty;
 
-        // Special handling for hotkey settings (validate format, not just presence)
-        if (settingName.Contains("Hotkey", StringComparison.OrdinalIgnoreCase))
+        // Special handling for hotkey settings (validate format, not just presence); the TTS hotkey
+        // mode holds "hold" or "press", not a hotkey phrase
+        if (settingName.Contains("Hotkey", StringComparison.OrdinalIgnoreCase) &&
+            !settingName.Equals(AppConstants.SettingKeys.TTSHotkeyMode, StringComparison.OrdinalIgnoreCase))
         {
             // Blank hotkeys get their own message, so the format message below applies only to
             // non-blank text.
