@@ -196,9 +196,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 		Notify(nameof(HistoryPageText));
 		Notify(nameof(CanPreviousHistoryPage));
 		Notify(nameof(CanNextHistoryPage));
-		// Only the unfiltered first results match the overview's recent list, so a search must not
-		// replace it.
-		if (string.IsNullOrWhiteSpace(HistorySearch))
+		// Only the unfiltered first page matches the overview's recent list, so a search or a later
+		// page must not replace it.
+		if (string.IsNullOrWhiteSpace(HistorySearch) && _historyPage == 0)
 		{
 			RecentHistory.Clear();
 			foreach (var text in entries.Take(5)) RecentHistory.Add(text);

@@ -186,9 +186,13 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                         return entry with { Force = true, EffectiveScope = GlossaryScope.Game };
                     }
                     var normalized = TextUtils.NormalizeForCache(entry.Source);
+                    // A new term in the shared list keeps the file's force flag and stays global; in a
+                    // game list it is forced as the game's own.
                     if (!existingByNormalizedKey.TryGetValue(normalized, out var globalEntry))
                     {
-                        return entry with { Force = true, EffectiveScope = GlossaryScope.Game, VisibleInMainEditor = true };
+                        return scope.GameId is null
+                            ? entry with { EffectiveScope = GlossaryScope.Global, VisibleInMainEditor = true }
+                            : entry with { Force = true, EffectiveScope = GlossaryScope.Game, VisibleInMainEditor = true };
                     }
                     // Only inside a game list does a differing target count as an override; in the
                     // shared list a match simply stays global.

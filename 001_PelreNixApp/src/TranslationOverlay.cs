@@ -545,7 +545,8 @@ public sealed class TranslationOverlay
     public void Close()
     {
         _fullscreenKeepAlive.Stop();
-        if (_window.IsVisible)
+        // A hidden overlay still has its window handle, so it is closed too.
+        if (new WindowInteropHelper(_window).Handle != IntPtr.Zero)
         {
             _window.Close();
         }
