@@ -355,10 +355,10 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         // including the default, maps to Ctrl+Alt+T.
         var (modifiers, key) = SelectedHotkey switch
         {
-            "Ctrl + Alt + Y" => ((uint)(0x0001 | 0x0002), Key.Y),
-            "Ctrl + Shift + T" => ((uint)(0x0002 | 0x0004), Key.T),
-            "Ctrl + Shift + Y" => ((uint)(0x0002 | 0x0004), Key.Y),
-            _ => ((uint)(0x0001 | 0x0002), Key.T)
+            "Ctrl + Alt + Y" => (ModAlt | ModControl, Key.Y),
+            "Ctrl + Shift + T" => (ModControl | ModShift, Key.T),
+            "Ctrl + Shift + Y" => (ModControl | ModShift, Key.Y),
+            _ => (ModAlt | ModControl, Key.T)
         };
         // The WPF Key is turned into a Win32 virtual-key code because the registration handler
         // works with raw modifier and key values, not WPF types.

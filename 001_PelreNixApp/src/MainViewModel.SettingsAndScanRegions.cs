@@ -73,7 +73,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         // code is reported only when the request explicitly failed.
         var report = string.Join(Environment.NewLine,
             "PelreNix tanılama raporu",
-            "Sürüm: 1.31.46",
+            "Sürüm: " + AppVersion,
             "İşletim sistemi: " + Environment.OSVersion.VersionString,
             ".NET çalışma zamanı: " + Environment.Version?.ToString(),
             "Kısayol: " + HotkeyStatus,
