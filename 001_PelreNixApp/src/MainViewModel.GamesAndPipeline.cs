@@ -29,7 +29,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         {
             try
             {
-                string path = GetScanRegionProfile(game);
+                string path = GetScanRegionProfilePath(game);
                 if (File.Exists(path))
                 {
                     string json = File.ReadAllText(path);
@@ -142,7 +142,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     /// into 64 hex characters, giving a fixed-length file name with no path separators or invalid
     /// characters.
     /// </summary>
-    private static string GetScanRegionProfile(GameCandidate game)
+    private static string GetScanRegionProfilePath(GameCandidate game)
     {
         string identity = game.Library.Equals("manual", StringComparison.OrdinalIgnoreCase)
             ? game.ExePath : game.Id;

@@ -190,7 +190,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 		var store = new HistoryStore(database);
 		var entries = await store.SearchAsync(query: HistorySearch, limit: HistoryPageSize, offset: _historyPage * HistoryPageSize);
 		HistoryEntries.Clear();
-		foreach (var text in entries) HistoryEntries.Add(text);
+		foreach (var entry in entries) HistoryEntries.Add(entry);
 		_historyCount = await store.CountAsync(HistorySearch);
 		Notify(nameof(HistoryCountText));
 		Notify(nameof(HistoryPageText));
@@ -201,7 +201,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 		if (string.IsNullOrWhiteSpace(HistorySearch) && _historyPage == 0)
 		{
 			RecentHistory.Clear();
-			foreach (var text in entries.Take(5)) RecentHistory.Add(text);
+			foreach (var entry in entries.Take(5)) RecentHistory.Add(entry);
 		}
 	}
 

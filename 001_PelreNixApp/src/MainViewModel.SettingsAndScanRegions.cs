@@ -462,7 +462,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         try
         {
             Directory.CreateDirectory(AppPaths.ProfilesDir);
-            var path = GetScanRegionProfile(game);
+            var path = GetScanRegionProfilePath(game);
             // The profile is written to a uniquely named temporary file beside the target and then
             // moved over it. A reader never sees a half-written profile, and two saves never share
             // a temporary name.

@@ -186,8 +186,8 @@ public sealed class ScreenRegionSelectorWindow : Window
 
         // Canvas points are converted back to physical pixels so that the region matches the frame
         // size passed to FromPixels.
-        var currentScreenX = Math.Min(_anchor.X, ended.X) * _dpiScale;
-        var currentScreenY = Math.Min(_anchor.Y, ended.Y) * _dpiScale;
+        var left = Math.Min(_anchor.X, ended.X) * _dpiScale;
+        var top = Math.Min(_anchor.Y, ended.Y) * _dpiScale;
         var width = Math.Abs(_anchor.X - ended.X) * _dpiScale;
         var height = Math.Abs(_anchor.Y - ended.Y) * _dpiScale;
         // Drags smaller than 48 by 32 physical pixels are ignored and the window stays open for
@@ -195,8 +195,8 @@ public sealed class ScreenRegionSelectorWindow : Window
         if (width >= 48 && height >= 32)
         {
             Region = RelativeRegion.FromPixels(
-                currentScreenX,
-                currentScreenY,
+                left,
+                top,
                 width,
                 height,
                 _frameWidth,

@@ -24,7 +24,7 @@ internal static class SettingsBackupService
     ];
 
     /// <summary>
-    /// The names GetScanRegionProfile gives: a SHA-256 in upper-case hex. Nothing else is read from
+    /// The names GetScanRegionProfilePath gives: a SHA-256 in upper-case hex. Nothing else is read from
     /// or written to the profiles folder.
     /// </summary>
     private static readonly Regex ProfileFileName = new("^scan-[0-9A-F]{64}\\.json$", RegexOptions.CultureInvariant);
