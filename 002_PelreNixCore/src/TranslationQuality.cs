@@ -142,16 +142,16 @@ public static partial class TranslationQuality
         // English word contains a substantial unchanged chunk of an English source word, reject
         // output with such a stray chunk (e.g. "Captainh", "frozenwhortleberries") without
         // accepting ordinary shared morphology as an unrelated English word.
-        foreach (Match targetMatch in Words.Matches(source))
+        foreach (Match sourceMatch in Words.Matches(source))
         {
-            var sourceWord = GetWordRoot(targetMatch.Value);
+            var sourceWord = GetWordRoot(sourceMatch.Value);
             // Only known source words of seven or more letters are checked, to limit false matches
             // on short shared syllables.
             if (sourceWord.Length < 7 || !GameLexiconTranslationEngine.IsKnownWord(sourceWord))
                 continue;
 
-            var titleCase = IsTitleCaseWord(targetMatch.Value);
-            var sentenceStart = IsSentenceStart(source, targetMatch.Index);
+            var titleCase = IsTitleCaseWord(sourceMatch.Value);
+            var sentenceStart = IsSentenceStart(source, sourceMatch.Index);
             if (titleCase && !sentenceStart && !EnglishWords.IsMatch(sourceWord))
                 continue;
 
