@@ -362,7 +362,7 @@ public sealed class CachedTranslator
             }
         }
 
-        var sw = Stopwatch.GetTimestamp();
+        var started = Stopwatch.GetTimestamp();
 
         var execution = await TranslationEngineExecution
             .TranslateAsync(_engine, protectedGlossary.Text, ct)
@@ -370,7 +370,7 @@ public sealed class CachedTranslator
         var rawTarget = execution.Text;
         var forcedTarget = ApplyPreferredTerms(rawTarget, preferred);
         var target = RestoreForcedTerms(forcedTarget, protectedGlossary.Tokens);
-        var elapsed = Stopwatch.GetElapsedTime(sw);
+        var elapsed = Stopwatch.GetElapsedTime(started);
         // A result that fails the quality check is returned, but it is neither persisted nor kept
         // in the hot cache.
         if (!TranslationQuality.IsAcceptable(protectedGlossary.Text, forcedTarget))
