@@ -15,7 +15,7 @@ public sealed class Database : IAsyncDisposable
     /// active at a time.
     /// </summary>
     private readonly SqliteConnection _connection;
-    // NOTE(edge): every command round-trip on the single shared connection is serialized
+    // Every command round-trip on the single shared connection is serialized
     // under an async gate. DatabaseReader keeps that gate until it is disposed so reads
     // cannot race command execution.
     private readonly SemaphoreSlim _operationGate = new(1, 1);
