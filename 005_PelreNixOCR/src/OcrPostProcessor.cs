@@ -123,17 +123,17 @@ public static class OcrPostProcessor
 
             // Greedy grouping: the first unused line in (Y, X) order seeds a row. Later lines are
             // tested against the row's running statistics, not against each other.
-            var mergeGroup = sorted[i];
+            var seed = sorted[i];
             List<OcrLine>? group = null;
             int groupCount = 1;
             used[i] = true;
 
             // Running row statistics: avoid re-iterating the growing group on every
             // candidate; each is O(1) to update when a new line joins the row.
-            double rowSumY = mergeGroup.Y + mergeGroup.H / 2.0;
-            int rowMaxH = mergeGroup.H;
-            int rowMinX = mergeGroup.X;
-            int rowMaxR = mergeGroup.Right;
+            double rowSumY = seed.Y + seed.H / 2.0;
+            int rowMinH = seed.H;
+            int rowMinX = seed.X;
+            int rowMaxR = seed.Right;
 
             for (int j = i + 1; j < sorted.Count; j++)
             {
@@ -143,7 +143,7 @@ public static class OcrPostProcessor
                 }
 
                 var candidate = sorted[j];
-                int minH = Math.Min(rowMaxH, candidate.H);
+                int minH = Math.Min(rowMinH, candidate.H);
 
                 // Row-membership: candidate's vertical centre is within 75% of the
                 // smallest line height, anchored against the running row centre.
@@ -155,23 +155,23 @@ public static class OcrPostProcessor
 
                 // Horizontal gap: distance between the candidate and the row's
                 // current right/left extent (0 when the candidate already overlaps).
-                int gapCheck = candidate.X > rowMaxR
+                int gap = candidate.X > rowMaxR
                     ? candidate.X - rowMaxR
                     : candidate.Right < rowMinX ? rowMinX - candidate.Right : 0;
 
                 // The horizontal gap may be at most one (smallest) line height. For minH 12, a 12
                 // px gap merges and a 13 px gap does not.
-                var shouldMerge = sameRow && gapCheck <= minH;
+                var shouldMerge = sameRow && gap <= minH;
                 if (shouldMerge)
                 {
-                    (group ??= [mergeGroup]).Add(candidate);
+                    (group ??= [seed]).Add(candidate);
                     groupCount++;
                     used[j] = true;
 
                     rowSumY += candCenterY;
-                    // After a merge `rowMaxH` holds the smaller of the two heights, so both
+                    // After a merge `rowMinH` holds the smaller of the two heights, so both
                     // tolerances only shrink as shorter lines join.
-                    rowMaxH = minH;
+                    rowMinH = minH;
                     if (candidate.X < rowMinX)
                     {
                         rowMinX = candidate.X;
@@ -186,7 +186,7 @@ public static class OcrPostProcessor
             // A line that merged with nothing is kept unchanged.
             if (group is null)
             {
-                result.Add(mergeGroup);
+                result.Add(seed);
                 continue;
             }
 
