@@ -23,7 +23,7 @@ public static class RecDecoder
         for (var t = 0; t < T; t++)
         {
             var offset = t * C;
-            var max = 0;
+            var maxIndex = 0;
             var maxVal = float.MinValue;
             for (var c = 0; c < C; c++)
             {
@@ -31,17 +31,17 @@ public static class RecDecoder
                 if (v > maxVal)
                 {
                     maxVal = v;
-                    max = c;
+                    maxIndex = c;
                 }
             }
 
             // Repeats of one index are merged; a blank between two equal indices lets the
             // character appear twice.
-            if (max != prev)
+            if (maxIndex != prev)
             {
-                if (max != 0)
+                if (maxIndex != 0)
                 {
-                    var ch = dict.Decode(max);
+                    var ch = dict.Decode(maxIndex);
                     // Characters the dictionary maps to nothing are skipped and do not count
                     // toward the average.
                     if (ch.Length > 0)
@@ -52,7 +52,7 @@ public static class RecDecoder
                     }
                 }
 
-                prev = max;
+                prev = maxIndex;
             }
         }
 
