@@ -53,10 +53,10 @@ public static class Preprocess
                 using var gray = new Mat();
                 Cv2.CvtColor(bgr, gray, ColorConversionCodes.BGR2GRAY);
                 using var clahe = Cv2.CreateCLAHE(clipLimit: 2.0, tileGridSize: new Size(8, 8));
-                using var l = new Mat();
-                clahe.Apply(gray, l);
+                using var equalized = new Mat();
+                clahe.Apply(gray, equalized);
                 using var blur = new Mat();
-                Cv2.GaussianBlur(l, blur, new Size(3, 3), sigmaX: 0);
+                Cv2.GaussianBlur(equalized, blur, new Size(3, 3), sigmaX: 0);
                 var outContrast = new Mat();
                 try
                 {
