@@ -110,7 +110,7 @@ public sealed class PaddleOnnxEngine : IOcrEngine, IAsyncDisposable
         OcrOptions options, CancellationToken ct)
     {
         ct.ThrowIfCancellationRequested();
-        long totalSw = Environment.TickCount64;
+        long totalStart = Environment.TickCount64;
         Mat src = Preprocess.BgraToBgrMat(frame, x, y, w, h);
         Mat eff;
         try
@@ -282,7 +282,7 @@ public sealed class PaddleOnnxEngine : IOcrEngine, IAsyncDisposable
             }
 
             var finalLines = OcrPostProcessor.Process(lines, options.MinConfidence);
-            long total = Environment.TickCount64 - totalSw;
+            long total = Environment.TickCount64 - totalStart;
             float avg = OcrPostProcessor.AverageConfidence(finalLines);
             return new OcrRegionResult
             {
@@ -321,14 +321,14 @@ public sealed class PaddleOnnxEngine : IOcrEngine, IAsyncDisposable
             // alive and unchanged until session.Run returns.
             var tensor = new DenseTensor<float>(input.Memory, dims);
             var feed = NamedOnnxValue.CreateFromTensor(inputName, tensor);
-            using var dr = session.Run([feed]);
+            using var outputs = session.Run([feed]);
 
             // The input tensor must not outlive the call above; release its big
             // arrays before reading the result.
             input.Dispose();
 
             ct.ThrowIfCancellationRequested();
-            var output = dr.First();
+            var output = outputs.First();
             // The output is copied into a pooled buffer so it stays readable after the session
             // result is disposed.
             int outputLength = checked((int)output.AsTensor<float>().Length);
