@@ -170,8 +170,7 @@ public sealed class PaddleOnnxEngine : IOcrEngine, IAsyncDisposable
                         bool rotated180 = false;
                         if (options.UseAngleClassify && _cls is not null)
                         {
-                            var (clsTensor, clsW) = Preprocess.MakeClsTensor(crop);
-                            PooledFloatBuffer clsBuffer = clsTensor;
+                            var (clsBuffer, clsW) = Preprocess.MakeClsTensor(crop);
                             using (clsBuffer)
                             using (var clsOut = Run(_cls, _clsInputName!, clsBuffer, 48, clsW, ct))
                             {
@@ -219,11 +218,10 @@ public sealed class PaddleOnnxEngine : IOcrEngine, IAsyncDisposable
                         batchEnd++;
 
                     var batchItems = orderedItems[batchStart..batchEnd];
-                    var (recTensor, recW) = Preprocess.MakeRecBatchTensor(
+                    var (recBuffer, recW) = Preprocess.MakeRecBatchTensor(
                         batchItems.Select(item => item.Crop).ToArray(),
                         48,
                         1024);
-                    PooledFloatBuffer recBuffer = recTensor;
                     using (recBuffer)
                     using (var recOut = Run(
                         _rec, _recInputName, recBuffer, 48, recW, ct, batchItems.Length))
